@@ -1,0 +1,11 @@
+namespace MelnoDor.Hub.Models;
+
+public enum HubProductKind
+{
+    Plugin,
+    Stems,
+    Loops,
+    Library,
+    Voicebank,
+    Preset,
+}

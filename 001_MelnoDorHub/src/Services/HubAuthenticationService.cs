@@ -1,0 +1,6 @@
+namespace MelnoDor.Hub.Services;
+
+public sealed class HubAuthenticationService
+{
+    public Task<HubAccount> SignInAsync() => throw new NotImplementedException();
+}
