@@ -28,7 +28,7 @@ public sealed class EmployeeAudioConnection : IAsyncDisposable
         // EnsureSuccessStatusCode like any other non-2xx.
         http = transport ?? new HttpClient(new HttpClientHandler { AllowAutoRedirect = false })
         {
-            BaseAddress = new Uri("https://www.audio-catalog.example/"), Timeout = TimeSpan.FromSeconds(30)
+            BaseAddress = new Uri(Environment.GetEnvironmentVariable("DRAROVIO_AUDIO_API") is { Length: > 0 } configured ? configured : "https://www.audio-catalog.example/"), Timeout = TimeSpan.FromSeconds(30)
         };
         var apiRoot = http.BaseAddress ?? throw new ArgumentException("API address required.");
         // An injected transport must point at loopback or at the fixed service address. The
@@ -391,7 +391,7 @@ public sealed class EmployeeAudioConnection : IAsyncDisposable
             if (folder is null) throw new InvalidOperationException("The preview source is outside your approved folders.");
             ValidateFolder(folder);
             Status?.Invoke("Preparing the requested private audio preview…");
-            var created = await worker.ExecuteAsync(new { operation = "preview", id = command.LocalFileId, approvedRoot = folder }, timeout.Token);
+            var created = await worker.ExecuteAsync(new { operation = "preview", id = command.LocalFileId, approvedRoot = folder, previewDirectory = Path.Combine(localDataRoot, ticket.DeviceId.ToString("N"), "previews") }, timeout.Token);
             var path = Path.GetFullPath(created.GetProperty("path").GetString()!);
             // The generated file must sit under the per-device previews folder (the device id in
             // "N" form, 32 hex digits) and be at most 12,500,000 bytes.
