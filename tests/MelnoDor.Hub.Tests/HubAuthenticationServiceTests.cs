@@ -9,6 +9,7 @@ namespace MelnoDor.Hub.Tests;
 /// The only tests that change PATH (to pick the browser stand-in); they stay in this one class so
 /// they never run at the same time.
 /// </summary>
+[Collection("Browser")]
 public sealed class HubAuthenticationServiceTests(WebsiteStandIn site) : IClassFixture<WebsiteStandIn>, IDisposable
 {
     private readonly string _path = Environment.GetEnvironmentVariable("PATH")!, _log = Path.GetTempFileName();

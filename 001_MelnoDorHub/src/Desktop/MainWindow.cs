@@ -203,7 +203,7 @@ public sealed class MainWindow : Window
     private TextBox ArtistInput(string value, int max, Action<string> changed)
     {
         var input = Input(max); input.Text = value;
-        input.TextChanged += (_, _) => { changed(input.Text ?? ""); if (!_settingArtist) _artistDirty = true; };
+        input.PropertyChanged += (_, e) => { if (e.Property != TextBox.TextProperty) return; changed(input.Text ?? ""); if (!_settingArtist) _artistDirty = true; };
         return input;
     }
 
@@ -361,7 +361,7 @@ public sealed class MainWindow : Window
         _managementContent.Children.Add(_artistCard);
         // Dirty tracking for the fixed inputs; link and song rows set the flag in ArtistInput
         // instead.
-        foreach (var dirty in new TextBox[] { _artistName, _artistSlug, _artistTagline, _artistBio, _artistGenres, _artistLocation }) dirty.TextChanged += (_, _) => { if (!_settingArtist) _artistDirty = true; };
+        foreach (var dirty in new TextBox[] { _artistName, _artistSlug, _artistTagline, _artistBio, _artistGenres, _artistLocation }) dirty.PropertyChanged += (_, e) => { if (e.Property == TextBox.TextProperty && !_settingArtist) _artistDirty = true; };
         _artistPublic.IsCheckedChanged += (_, _) => { if (!_settingArtist) _artistDirty = true; };
         _artistTheme.SelectionChanged += (_, _) => { if (!_settingArtist) _artistDirty = true; };
         Closed += (_, _) => _managementRequest?.Cancel();
