@@ -24,8 +24,8 @@ public sealed class AudioWorkerExecutor
     public async Task<JsonElement> ExecuteAsync(object request, CancellationToken token = default)
     {
         var json = JsonSerializer.SerializeToElement(request);
-        // A request without an "action" property is treated as "list".
-        var action = json.TryGetProperty("action", out var actionElement) ? actionElement.GetString() : "list";
+        // The action is named by "action", else "type", else "operation"; a request with none of them is treated as "list".
+        var action = json.TryGetProperty("action", out var actionElement) || json.TryGetProperty("type", out actionElement) || json.TryGetProperty("operation", out actionElement) ? actionElement.GetString() : "list";
         if (action is null || !AllowedActions.Contains(action))
             throw new InvalidOperationException("Unsupported local audio operation. Source-file deletion is never supported.");
         token.ThrowIfCancellationRequested();
