@@ -209,7 +209,7 @@ def list_files(db, req):
     rows = db.execute(f"SELECT * FROM files WHERE {cond} ORDER BY path LIMIT ? OFFSET ?", args + [PAGE, page * PAGE]).fetchall()
     matching = db.execute(f"SELECT COUNT(*) FROM files WHERE {cond}", args).fetchone()[0]
     total, excluded = db.execute("SELECT COUNT(*), COALESCE(SUM(excluded), 0) FROM files").fetchone()
-    return {"files": [item(r) for r in rows], "page": page, "matching": matching, "total": total, "excludedCount": excluded}
+    return {"files": [item(r) for r in rows], "page": page, "matching": matching, "total": total, "excludedCount": excluded, "state": state(db)}
 
 
 def tempo(x):
