@@ -13,4 +13,5 @@ builder.Services.AddSingleton(Website.Load(Path.Combine(AppContext.BaseDirectory
 var app = builder.Build();
 app.MapSignIn();
 app.MapWebsite();
+app.MapHubAudio();
 app.Run();
