@@ -1,17 +1,22 @@
 using System.Diagnostics;
+using MelnoDor.AudioAgent;
 using MelnoDor.Hub.Services;
 
 namespace MelnoDor.Hub.Tests;
 
-/// <summary>Plays through the running sound server (on a machine without a sound card, PulseAudio with a null sink).</summary>
+/// <summary>Plays the worker's preview through the running sound server (on a machine without a sound card, PulseAudio with a null sink).</summary>
 public sealed class LocalAudioPlayerTests
 {
     [Fact]
     public async Task A_preview_plays_pauses_seeks_and_stops()
     {
-        var preview = Path.Combine(Directory.CreateTempSubdirectory().FullName, "preview.mp3");
-        using (var ffmpeg = Process.Start("ffmpeg", ["-loglevel", "error", "-f", "lavfi", "-i", "sine=frequency=440:duration=6", preview]))
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        using (var ffmpeg = Process.Start("ffmpeg", ["-loglevel", "error", "-f", "lavfi", "-i", "sine=frequency=440:duration=6", Path.Combine(folder, "tone.wav")]))
             await ffmpeg.WaitForExitAsync();
+        var worker = new AudioWorkerExecutor(AppContext.BaseDirectory, "/usr/bin/python3", Path.Combine(folder, "data"));
+        await worker.ExecuteAsync(new { type = "discover", roots = new[] { folder } });
+        var id = (await worker.ExecuteAsync(new { type = "list" })).GetProperty("files")[0].GetProperty("id").GetString();
+        var preview = (await worker.ExecuteAsync(new { type = "preview", id })).GetProperty("path").GetString()!;
         using var player = new LocalAudioPlayer();
         player.Stop();
         player.Play(preview);
