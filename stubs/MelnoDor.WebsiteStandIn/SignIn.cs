@@ -1,3 +1,5 @@
+// Stand-in for the website identity provider's sign-in page (part of the DRAROVIO website stand-in): signs in the one
+// account the stand-in was started with and redirects to the Hub's loopback address with a fresh bearer token.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using Microsoft.AspNetCore.WebUtilities;

@@ -1,3 +1,5 @@
+// Stand-in for the DRAROVIO website's Hub API (part of the website stand-in): catalog, downloads, account settings
+// and artists in memory; as billing it answers unpaid, as licence server it refuses every activation.
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
