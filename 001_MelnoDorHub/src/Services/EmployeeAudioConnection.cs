@@ -391,11 +391,12 @@ public sealed class EmployeeAudioConnection : IAsyncDisposable
             if (folder is null) throw new InvalidOperationException("The preview source is outside your approved folders.");
             ValidateFolder(folder);
             Status?.Invoke("Preparing the requested private audio preview…");
-            var created = await worker.ExecuteAsync(new { operation = "preview", id = command.LocalFileId, approvedRoot = folder, previewDirectory = Path.Combine(localDataRoot, ticket.DeviceId.ToString("N"), "previews") }, timeout.Token);
+            var previews = Path.Combine(localDataRoot, ticket.DeviceId.ToString("N"), "previews");
+            var created = await worker.ExecuteAsync(new { operation = "preview", id = command.LocalFileId, approvedRoot = folder, previewDirectory = previews }, timeout.Token);
             var path = Path.GetFullPath(created.GetProperty("path").GetString()!);
             // The generated file must sit under the per-device previews folder (the device id in
             // "N" form, 32 hex digits) and be at most 12,500,000 bytes.
-            if (!AudioScope.Contains(Path.Combine(localDataRoot, ticket.DeviceId.ToString("N"), "previews"), path) || new FileInfo(path).Length > 12_500_000)
+            if (!AudioScope.Contains(previews, path) || new FileInfo(path).Length > 12_500_000)
                 throw new InvalidOperationException("Invalid generated preview.");
             var bytes = await File.ReadAllBytesAsync(path, timeout.Token);
             for (int attempt = 0; ; attempt++)
