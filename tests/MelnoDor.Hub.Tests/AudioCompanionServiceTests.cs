@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using MelnoDor.Hub.Services;
 
 namespace MelnoDor.Hub.Tests;
@@ -10,7 +9,7 @@ public sealed class AudioCompanionServiceTests
     {
         var root = Directory.CreateTempSubdirectory().FullName;
         var music = Directory.CreateDirectory(Path.Combine(root, "music")).FullName;
-        using (var ffmpeg = Process.Start("ffmpeg", ["-nostdin", "-v", "error", "-f", "lavfi", "-i", "sine=f=440:d=5", Path.Combine(music, "song.mp3")])) await ffmpeg.WaitForExitAsync();
+        TestAudio.Make(Path.Combine(music, "song.mp3"), "sine=f=440:d=5");
         var companion = new AudioCompanionService(AppContext.BaseDirectory, Path.Combine(root, "data"), "/usr/bin/python3");
         await Assert.ThrowsAsync<ArgumentException>(() => companion.ScanApprovedFolderAsync("music"));
         await companion.ScanApprovedFolderAsync(music);

@@ -24,16 +24,7 @@ public sealed class AudioWorkerTests : IDisposable
 
     private Task<JsonElement> Run(object request, CancellationToken token = default) => worker.ExecuteAsync(request, token);
 
-    /// <summary>Writes music/name from an ffmpeg lavfi source; extra arguments go before the output (tags).</summary>
-    private string Make(string name, string source = "sine=f=440:d=5", params string[] extra)
-    {
-        var path = Path.Combine(Music, name);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        using var ffmpeg = Process.Start("ffmpeg", ["-nostdin", "-v", "error", "-f", "lavfi", "-i", source, .. extra, path])!;
-        ffmpeg.WaitForExit();
-        Assert.Equal(0, ffmpeg.ExitCode);
-        return path;
-    }
+    private string Make(string name, string source = "sine=f=440:d=5", params string[] extra) => TestAudio.Make(Path.Combine(Music, name), source, extra);
 
     private static List<JsonElement> Files(JsonElement result) => result.GetProperty("files").EnumerateArray().ToList();
 
@@ -205,5 +196,19 @@ public sealed class AudioWorkerTests : IDisposable
         await Assert.ThrowsAsync<InvalidOperationException>(() => Run(new { type = "locate", id = Guid.NewGuid().ToString() }));
         File.Delete(wav);
         Assert.False((await Run(new { type = "locate", id })).GetProperty("exists").GetBoolean());
+    }
+}
+
+/// <summary>Test audio for every worker-backed test.</summary>
+public static class TestAudio
+{
+    /// <summary>Writes path from an ffmpeg lavfi source, creating its folder; extra arguments go before the output (tags).</summary>
+    public static string Make(string path, string source, params string[] extra)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        using var ffmpeg = Process.Start("ffmpeg", ["-nostdin", "-v", "error", "-y", "-f", "lavfi", "-i", source, .. extra, path])!;
+        ffmpeg.WaitForExit();
+        Assert.Equal(0, ffmpeg.ExitCode);
+        return path;
     }
 }

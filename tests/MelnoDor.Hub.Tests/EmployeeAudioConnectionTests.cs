@@ -16,14 +16,6 @@ public sealed class EmployeeAudioConnectionTests : IDisposable
     private readonly WebsiteStandIn _site = new();
     public void Dispose() => _site.Dispose();
 
-    private static void Ffmpeg(string folder, params string[] arguments)
-    {
-        var start = new ProcessStartInfo("ffmpeg", ["-nostdin", "-loglevel", "error", "-y", .. arguments]) { WorkingDirectory = folder };
-        using var process = Process.Start(start)!;
-        process.WaitForExit();
-        Assert.Equal(0, process.ExitCode);
-    }
-
     private async Task<T> Post<T>(string route) { using var response = await _site.Http.PostAsync(route, null); return (await response.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<T>())!; }
 
     /// <summary>Reads back what the device sent until it satisfies done, for at most 90 s.</summary>
@@ -43,8 +35,8 @@ public sealed class EmployeeAudioConnectionTests : IDisposable
         Environment.SetEnvironmentVariable("DRAROVIO_AUDIO_PYTHON_EXECUTABLE", "/usr/bin/python3");
         var data = Directory.CreateTempSubdirectory().FullName;
         var music = Directory.CreateDirectory(Path.Combine(data, "Music")).FullName;
-        Ffmpeg(music, "-f", "lavfi", "-i", "aevalsrc=if(lt(mod(t\\,0.5)\\,0.03)\\,sin(2*PI*1000*t)\\,0):s=22050:d=12", "click.wav");
-        Ffmpeg(music, "-f", "lavfi", "-i", "sine=frequency=440:duration=3", "-metadata", "title=Tone", "tone.mp3");
+        TestAudio.Make(Path.Combine(music, "click.wav"), "aevalsrc=if(lt(mod(t\\,0.5)\\,0.03)\\,sin(2*PI*1000*t)\\,0):s=22050:d=12");
+        TestAudio.Make(Path.Combine(music, "tone.mp3"), "sine=frequency=440:duration=3", "-metadata", "title=Tone");
         var opened = new ConcurrentQueue<(string Path, bool IsFile)>();
         var statuses = new ConcurrentQueue<string>();
         await using var connection = new EmployeeAudioConnection(new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = _site.BaseAddress },

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using MelnoDor.AudioAgent;
 using MelnoDor.Hub.Services;
 
@@ -11,8 +10,7 @@ public sealed class LocalAudioPlayerTests
     public async Task A_preview_plays_pauses_seeks_and_stops()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
-        using (var ffmpeg = Process.Start("ffmpeg", ["-loglevel", "error", "-f", "lavfi", "-i", "sine=frequency=440:duration=6", Path.Combine(folder, "tone.wav")]))
-            await ffmpeg.WaitForExitAsync();
+        TestAudio.Make(Path.Combine(folder, "tone.wav"), "sine=frequency=440:duration=6");
         var worker = new AudioWorkerExecutor(AppContext.BaseDirectory, "/usr/bin/python3", Path.Combine(folder, "data"));
         await worker.ExecuteAsync(new { type = "discover", roots = new[] { folder } });
         var id = (await worker.ExecuteAsync(new { type = "list" })).GetProperty("files")[0].GetProperty("id").GetString();
