@@ -55,7 +55,10 @@ def connect():
     os.makedirs(DATA, exist_ok=True)
     db = sqlite3.connect(os.path.join(DATA, "catalog.sqlite3"), timeout=30, isolation_level=None)
     db.row_factory = sqlite3.Row
-    if db.execute("PRAGMA journal_mode").fetchone()[0] != "wal": db.execute("PRAGMA journal_mode = WAL")
+    # The switch to WAL is refused at once, without waiting, while another process opens the new catalog; it is retried.
+    while db.execute("PRAGMA journal_mode").fetchone()[0] != "wal":
+        try: db.execute("PRAGMA journal_mode = WAL")
+        except sqlite3.OperationalError: time.sleep(0.05)
     db.execute("PRAGMA synchronous = NORMAL")
     if db.execute("PRAGMA user_version").fetchone()[0] == 0: db.executescript(SCHEMA)
     return db
