@@ -459,8 +459,11 @@ public sealed class MainWindow : Window
             _pairCode.Text = "";
             _employeeStatus.Text = $"Paired with {device.AccountLabel}. Approve a folder locally, then request a scan on the website.";
         } catch (OperationCanceledException) {
+            // An approval left unconfirmed past the limit is dropped, as a declined one is.
+            await _employeeAudio.DisconnectAsync();
             _employeeStatus.Text = "Pairing canceled or expired. Request a new code to retry.";
         } catch (Exception exception) {
+            await _employeeAudio.DisconnectAsync();
             _employeeStatus.Text = "Pairing failed: " + exception.Message;
         } finally { _pairAttempt = null; _employeePair.IsEnabled = true; }
     }

@@ -32,11 +32,13 @@ public static partial class MacBundleInstaller
         ZipFile.ExtractToDirectory(path, stage);
         // Applies the Unix mode stored in the upper 16 bits of each entry. The 0x1ff mask keeps
         // only the nine rwx bits (for example 0755) and drops setuid, setgid, sticky and file-type
-        // bits.
+        // bits. An entry that stores no mode (0, as archives made on Windows do) keeps the mode
+        // it was extracted with.
         using (var archive = ZipFile.OpenRead(path))
             foreach (var entry in archive.Entries)
-                File.SetUnixFileMode(Path.Combine(stage, entry.FullName),
-                    (UnixFileMode)((entry.ExternalAttributes >> 16) & 0x1ff));
+                if (((entry.ExternalAttributes >> 16) & 0x1ff) != 0)
+                    File.SetUnixFileMode(Path.Combine(stage, entry.FullName),
+                        (UnixFileMode)((entry.ExternalAttributes >> 16) & 0x1ff));
         // Every name in Bundles must be in the archive; a missing one fails verification.
         foreach (var bundle in Bundles)
         {
