@@ -36,9 +36,8 @@ public static partial class MacBundleInstaller
         // it was extracted with.
         using (var archive = ZipFile.OpenRead(path))
             foreach (var entry in archive.Entries)
-                if (((entry.ExternalAttributes >> 16) & 0x1ff) != 0)
-                    File.SetUnixFileMode(Path.Combine(stage, entry.FullName),
-                        (UnixFileMode)((entry.ExternalAttributes >> 16) & 0x1ff));
+                if (((entry.ExternalAttributes >> 16) & 0x1ff) is var mode and not 0)
+                    File.SetUnixFileMode(Path.Combine(stage, entry.FullName), (UnixFileMode)mode);
         // Every name in Bundles must be in the archive; a missing one fails verification.
         foreach (var bundle in Bundles)
         {
