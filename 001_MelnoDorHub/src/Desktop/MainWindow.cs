@@ -140,7 +140,7 @@ public sealed class MainWindow : Window
     /// <summary>
     /// Returns true at once when there are no unsaved artist edits; otherwise the user decides.
     /// </summary>
-    private async Task<bool> DiscardArtist() => !_artistDirty || await ConfirmAudio("Discard unsaved artist changes?", "Switching or reloading will discard your unsaved artist edits. Continue?");
+    private async Task<bool> DiscardArtist() => !_artistDirty || await Confirm("Discard unsaved artist changes?", "Switching or reloading will discard your unsaved artist edits. Continue?");
     private void RenderArtistChoices(IReadOnlyList<ArtistPortfolio> artists)
     {
         _ownedArtists = artists;
@@ -249,7 +249,7 @@ public sealed class MainWindow : Window
     /// </summary>
     private async Task SaveManagedArtist()
     {
-        if (_artistPublic.IsChecked == true && (_editingArtist is null || !_editingArtist.Profile.IsPublic) && !await ConfirmAudio("Publish artist portfolio?", "Saving makes the artist biography, location, links and featured songs public in The Artist Corner. Continue?")) return;
+        if (_artistPublic.IsChecked == true && (_editingArtist is null || !_editingArtist.Profile.IsPublic) && !await Confirm("Publish artist portfolio?", "Saving makes the artist biography, location, links and featured songs public in The Artist Corner. Continue?")) return;
         await ManagementRun(async (account, token) => {
             // Only the slug is trimmed and lowercased. The other fields are sent exactly as typed,
             // with null text sent as empty.
@@ -442,7 +442,7 @@ public sealed class MainWindow : Window
             _employeeStatus.Text = "Enter this code in the Studio website workspace, then return here to confirm the account.";
             OpenAudioWebsite();
             var device = await _employeeAudio.WaitForApprovalAsync(attempt.Token);
-            var confirmed = await ConfirmAudio("Confirm Studio account",
+            var confirmed = await Confirm("Confirm Studio account",
                 $"The website approved this Mac/computer for:\n\n{device.AccountLabel}\n\nIs this the account you intend to share with? No folders have been approved yet.");
             // The confirmation dialog can stay open past the 5-minute limit or a Disconnect.
             // Checking here keeps an expired or cancelled attempt from being confirmed.
@@ -478,7 +478,7 @@ public sealed class MainWindow : Window
         var selected = await StorageProvider.OpenFolderPickerAsync(new() { Title = "Choose a local audio folder", AllowMultiple = false });
         if (selected.Count == 0) return;
         var folder = selected[0].TryGetLocalPath(); if (folder is null) { _employeeStatus.Text = "Choose a folder on this computer."; return; }
-        if (!await ConfirmAudio("Approve local folder", $"Share catalog metadata from:\n{folder}\n\nWith: {_employeeAudio.AccountLabel}\n\nScan results are temporary website session data. Only items explicitly saved in Studio persist to SharePoint. Originals and absolute source paths remain local. Website requests can estimate BPM and open Finder/File Explorer. Playback uploads a private MP3 preview (first 10 minutes, expires after 15 minutes). The system does not delete original files.\n\nAllow this folder for this pairing session?")) return;
+        if (!await Confirm("Approve local folder", $"Share catalog metadata from:\n{folder}\n\nWith: {_employeeAudio.AccountLabel}\n\nScan results are temporary website session data. Only items explicitly saved in Studio persist to SharePoint. Originals and absolute source paths remain local. Website requests can estimate BPM and open Finder/File Explorer. Playback uploads a private MP3 preview (first 10 minutes, expires after 15 minutes). The system does not delete original files.\n\nAllow this folder for this pairing session?")) return;
         _employeeFolder.IsEnabled = false;
         try { await _employeeAudio.ApproveFolderAsync(folder); _folderLabels.Add(folder); _approvedFolders.Text = string.Join("\n", _folderLabels); _employeeStatus.Text = "Folder approved. Select this Hub and folder on the website, then Scan audio files."; }
         catch (Exception exception) { _employeeStatus.Text = "Folder approval failed: " + exception.Message; }
@@ -489,7 +489,7 @@ public sealed class MainWindow : Window
     /// Modal yes/no prompt shared by the audio, artist and install confirmations. Closing the
     /// window without pressing a button returns false.
     /// </summary>
-    private async Task<bool> ConfirmAudio(string title, string message)
+    private async Task<bool> Confirm(string title, string message)
     {
         var dialog = new Window { Title = title, Width = 570, Height = 440, CanResize = false, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Brush("#121519") };
         var text = Text(message, 13, "#FFFFFF"); text.TextWrapping = TextWrapping.Wrap;
@@ -1169,7 +1169,7 @@ public sealed class MainWindow : Window
             destination = Path.Combine(directory, $"{Sanitize(product.Name)}-{Guid.NewGuid():N}.vrsmac");
             // The prompt comes after the folder is created, so declining still leaves the folder
             // in place.
-            if (!await ConfirmAudio("Install Mac plug-ins", "Quit Logic and other audio applications before installing. Hub will install the precompiled AU, VST3 and standalone app for this user, preserve existing bundles as backups, and request your account's device license. Continue?")) return;
+            if (!await Confirm("Install Mac plug-ins", "Quit Logic and other audio applications before installing. Hub will install the precompiled AU, VST3 and standalone app for this user, preserve existing bundles as backups, and request your account's device license. Continue?")) return;
         }
         else
         {
