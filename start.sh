@@ -12,4 +12,4 @@ site=$!
 trap 'kill $site' EXIT
 export PATH="$PWD/stubs:$PATH" DRAROVIO_HUB_API=http://127.0.0.1:5080/ DRAROVIO_AUDIO_API=http://127.0.0.1:5080/ \
     DRAROVIO_AUDIO_PYTHON_EXECUTABLE=/usr/bin/python3 DRAROVIO_BROWSER_LOG="${DRAROVIO_BROWSER_LOG:-/tmp/drarovio-browser.log}"
-dotnet "001_MelnoDorHub/bin/Debug/net10.0/DRAROVIO Hub.dll" "$@"
+dotnet "MelnoDor.Hub/bin/Debug/net10.0/DRAROVIO Hub.dll" "$@"
