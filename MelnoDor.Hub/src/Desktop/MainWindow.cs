@@ -40,7 +40,7 @@ public sealed class MainWindow : Window
     private readonly ComboBox _artistTheme = new() { ItemsSource = new[] { "violet", "cyan", "amber", "rose" }, SelectedIndex = 0 };
     private readonly CheckBox _artistPublic = new() { Content = "Display in The Artist Corner", Foreground = Brushes.White };
     private SavedAccountProfile? _savedProfile;
-    private MelnoDor.Contracts.Artists.ArtistPortfolio? _editingArtist;
+    private ArtistPortfolio? _editingArtist;
     private Guid _artistId = Guid.NewGuid();
     private readonly List<LinkEdit> _artistLinks = [];
     private readonly List<SongEdit> _artistSongs = [];
@@ -172,7 +172,7 @@ public sealed class MainWindow : Window
     /// editor clean. Every assignment happens under _settingArtist, so the TextChanged and
     /// selection handlers do not count it as a user edit.
     /// </summary>
-    private void EditArtist(MelnoDor.Contracts.Artists.ArtistPortfolio? item)
+    private void EditArtist(ArtistPortfolio? item)
     {
         _settingArtist = true;
         try {
@@ -253,8 +253,8 @@ public sealed class MainWindow : Window
         await ManagementRun(async (account, token) => {
             // Only the slug is trimmed and lowercased. The other fields are sent exactly as typed,
             // with null text sent as empty.
-            var artistId = _artistId; var slug = (_artistSlug.Text ?? "").Trim().ToLowerInvariant();
-            var draft = new ArtistPortfolioDraft(artistId, slug, _artistName.Text ?? "", _artistTagline.Text ?? "",
+            var slug = (_artistSlug.Text ?? "").Trim().ToLowerInvariant();
+            var draft = new ArtistPortfolioDraft(_artistId, slug, _artistName.Text ?? "", _artistTagline.Text ?? "",
                 _artistBio.Text ?? "", _artistGenres.Text ?? "", _artistLocation.Text ?? "", (_artistTheme.SelectedItem?.ToString()) ?? "violet",
                 _artistPublic.IsChecked == true, _artistLinks.Select(l => new ArtistLink(l.Label, l.Url)).ToArray(),
                 _artistSongs.Select(s => new FeaturedSong(s.Title, s.Url, s.Description)).ToArray());
